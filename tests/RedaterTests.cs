@@ -1,4 +1,5 @@
 using System;
+using System.Collections.Generic;
 using System.Globalization;
 using System.IO;
 using System.Linq;
@@ -13,6 +14,7 @@ public class RedaterTests : IDisposable {
         BindingFlags.Static | BindingFlags.Instance;
     static readonly Type Outil = Assembly.Load("Redater").GetType("Redater");
     readonly string dossier = Path.Combine(Path.GetTempPath(), Path.GetRandomFileName());
+    readonly List<string> fermees = new List<string>();
 
     public RedaterTests() { Directory.CreateDirectory(dossier); }
     public void Dispose() { Directory.Delete(dossier, true); }
@@ -43,13 +45,13 @@ public class RedaterTests : IDisposable {
         return chemin;
     }
 
-    // Closes, on its first tick, every open form but the one given.
-    static Timer Fermer(Form garder) {
+    // Closes, on its first tick, every open form but the one given, and keeps their titles.
+    Timer Fermer(Form garder) {
         Timer t = new Timer { Interval = 300 };
         t.Tick += delegate {
             t.Stop();
             foreach (Form f in Application.OpenForms.Cast<Form>().ToArray())
-                if (f != garder) f.Close();
+                if (f != garder) { fermees.Add(f.Text); f.Close(); }
         };
         t.Start();
         return t;
@@ -57,16 +59,8 @@ public class RedaterTests : IDisposable {
 
     [Fact]
     public void MainOuvreLaFenetre() {
-        string titre = null;
-        Timer t = new Timer { Interval = 300 };
-        t.Tick += delegate {
-            t.Stop();
-            titre = Application.OpenForms[0].Text;
-            Application.OpenForms[0].Close();
-        };
-        t.Start();
-        Appeler(null, "Main");
-        Assert.Equal("Redater une ROM HY350 Max", titre);
+        using (Fermer(null)) Appeler(null, "Main");
+        Assert.Equal(new[] { "Redater une ROM HY350 Max" }, fermees);
     }
 
     [Fact]
@@ -109,6 +103,7 @@ public class RedaterTests : IDisposable {
             Assert.Equal(avant, apres);
             Assert.Equal("C'est fait. 2020-01-02 10:00:00  ->  " + lignes[0],
                 Champ<Label>(fenetre, "etat").Text);
+            Assert.Equal(new[] { "Termine" }, fermees);
         }
     }
 
@@ -119,6 +114,7 @@ public class RedaterTests : IDisposable {
             Champ<TextBox>(fenetre, "chemin").Text = absent;
             using (Fermer(fenetre)) Appeler(fenetre, "Agir");
             Assert.Equal("Fichier introuvable.", Champ<Label>(fenetre, "etat").Text);
+            Assert.Empty(fermees);
         }
         Assert.False(File.Exists(absent));
     }
