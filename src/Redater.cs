@@ -160,14 +160,14 @@ class Redater : Form {
                 avant = Encoding.ASCII.GetString(d);
 
                 DateTime t0 = DateTime.Now;
-                string moi = t0.ToString("yyyy-MM-dd HH:mm:ss");
+                string premiere = t0.ToString("yyyy-MM-dd HH:mm:ss");
                 // The second timestamp is two seconds after the first. Only the first 19 bytes are
                 // read back and shown as the date.
-                string toi = t0.AddSeconds(2).ToString("yyyy-MM-dd HH:mm:ss");
+                string deuxieme = t0.AddSeconds(2).ToString("yyyy-MM-dd HH:mm:ss");
                 // Each part is 19 characters plus a newline, so the stamp is 2 x 20 = 40 bytes.
                 // This is the same 40-byte size the note promises, written over the start of
                 // sunxi_version.fex.
-                byte[] nouveau = Encoding.ASCII.GetBytes(moi + "\n" + toi + "\n");
+                byte[] nouveau = Encoding.ASCII.GetBytes(premiere + "\n" + deuxieme + "\n");
                 // A date format or culture that changes the length would push the write past the
                 // 40 bytes meant here, so the write is refused.
                 if (nouveau.Length != 40)

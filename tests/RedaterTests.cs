@@ -94,11 +94,11 @@ public class RedaterTests : IDisposable {
             using (Fermer(fenetre)) Appeler(fenetre, "Agir");
             byte[] apres = File.ReadAllBytes(img);
             string[] lignes = Encoding.ASCII.GetString(apres, off, 40).Split('\n');
-            DateTime moi = DateTime.ParseExact(lignes[0], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
-            Assert.Equal(moi.AddSeconds(2),
+            DateTime premiere = DateTime.ParseExact(lignes[0], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture);
+            Assert.Equal(premiere.AddSeconds(2),
                 DateTime.ParseExact(lignes[1], "yyyy-MM-dd HH:mm:ss", CultureInfo.InvariantCulture));
             Assert.Equal("", lignes[2]);
-            Assert.InRange(DateTime.Now - moi, TimeSpan.Zero, TimeSpan.FromMinutes(1));
+            Assert.InRange(DateTime.Now - premiere, TimeSpan.Zero, TimeSpan.FromMinutes(1));
             Array.Copy(apres, off, avant, off, 40);
             Assert.Equal(avant, apres);
             Assert.Equal("C'est fait. 2020-01-02 10:00:00  ->  " + lignes[0],
